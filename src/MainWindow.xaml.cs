@@ -177,26 +177,26 @@ namespace Updater
             {
                 try
                 {
-                    int xPLANE_MainWindow = FindWindow("FS98Main", null);
+                    int sim_window = FindWindow("FS98Main", null);
 
-                    if (xPLANE_MainWindow != 0)
+                    if (sim_window != 0)
                     {
-                        IntPtr x_handle = new IntPtr(xPLANE_MainWindow);
-                        uint xpid = 0;
+                        IntPtr sim_handle = new IntPtr(sim_window);
+                        uint sim_pid = 0;
 
-                        GetWindowThreadProcessId(x_handle, out xpid);
+                        GetWindowThreadProcessId(sim_handle, out sim_pid);
 
-                        if (xpid != 0)
+                        if (sim_pid != 0)
                         {
-                            var xprocess = Process.GetProcessById((int)xpid);
+                            var sim_process = Process.GetProcessById((int)sim_pid);
                             
                             try
                             {
-                                xprocess.CloseMainWindow();
+                                sim_process.CloseMainWindow();
                             }
                             catch { }
 
-                            xprocess.WaitForExit();
+                            sim_process.WaitForExit();
                         }
                     }                    
                 }
