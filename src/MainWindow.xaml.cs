@@ -244,7 +244,7 @@ namespace Updater
             WindowState = System.Windows.WindowState.Minimized;
         }
 
-        private void grd_header_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
+        private void grd_wndgrip_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
         {
             DragMove();
         }
