@@ -506,16 +506,15 @@ namespace Updater
 
             foreach (XElement element in core_node)
             {
-                XAttribute NAME = element.Attribute("Name");
+                XAttribute name = element.Attribute("Name");
 
-                if (NAME != null)
+                if (name != null)
                 {
-                    XAttribute URL = element.Attribute("URL");
-                    string str = NAME.Value.ToString();
+                    XAttribute url = element.Attribute("URL");
 
-                    if (str == "MVAMS" && URL != null)
+                    if (name.Value == "MVAMS" && url != null)
                     {
-                        MVAMSurl = URL.Value.ToString();
+                        MVAMSurl = url.Value;
                     }
                 }
             }
@@ -524,30 +523,30 @@ namespace Updater
 
             foreach (XElement element in addon_node)
             {
-                XAttribute NAME = element.Attribute("Name");
+                XAttribute name = element.Attribute("Name");
 
-                if (NAME != null)
+                if (name != null)
                 {
                     AddonData ad = new AddonData();
 
-                    string str = NAME.Value.ToString();
+                    string addon_name = name.Value;
 
                     foreach (XElement subelement in element.DescendantNodes())
                     {
                         if (subelement.Name != null)
                         {
                             string subelementName = subelement.Name.ToString();
-                            XAttribute URI = subelement.Attribute("URL");
+                            XAttribute url = subelement.Attribute("URL");
 
-                            if (URI != null)
+                            if (url != null)
                             {
                                 switch (subelementName)
                                 {
                                     case "Module":
-                                        ad.ModuleURL = URI.Value.ToString();
+                                        ad.ModuleURL = url.Value;
                                         break;
                                     case "Gauge":
-                                        ad.GaugeURL = URI.Value.ToString();
+                                        ad.GaugeURL = url.Value;
                                         break;
                                 }
                             }
@@ -556,7 +555,7 @@ namespace Updater
 
                     if (ad.GaugeURL != null && ad.ModuleURL != "")
                     {
-                        addon_data[str] = ad;
+                        addon_data[addon_name] = ad;
                     }
                 }
             }
