@@ -128,12 +128,11 @@ namespace Updater
 
             #region Command Line Parsing
             string[] args = System.Environment.GetCommandLineArgs();
-            var length = args.Length;
 
 
-            if (length > 1)
+            if (args.Length > 1)
             {
-                for (int i = 0; i < length; i++)
+                for (int i = 0; i < args.Length; i++)
                 {
                     if (args[i].Equals("updateMVAMS"))
                     {
@@ -149,14 +148,14 @@ namespace Updater
                     }
                     else if (args[i].StartsWith("updategauge"))
                     {
-                        string[] temp = args[i].Replace("updategauge:", "").Split('@');
+                        string[] name_and_path = args[i].Replace("updategauge:", "").Split('@');
 
-                        if (temp.Length == 2)
+                        if (name_and_path.Length == 2)
                         {
                             GaugeUpdateInformation gui;
 
-                            gui.ObjectName = temp[0].Replace("\"", "");
-                            gui.Path = temp[1].Replace("\"", "");
+                            gui.ObjectName = name_and_path[0].Replace("\"", "");
+                            gui.Path = name_and_path[1].Replace("\"", "");
 
                             gauges_to_update.Add(gui);
                             updated_gauges[gui.ObjectName] = false;
@@ -310,7 +309,7 @@ namespace Updater
         {
             #region Show and Return on nothing-2-do
 
-            if ((!updateMVAMS && modules_to_update.Count == 0 && gauges_to_update.Count == 0))
+            if (!updateMVAMS && modules_to_update.Count == 0 && gauges_to_update.Count == 0)
             {
                 MessageBox.Show("No arguments have been sent to the updater or it was unable to parse them. There is nothing to do.", "Nothing To Do", MessageBoxButton.OK, MessageBoxImage.Exclamation);
                 Close();
