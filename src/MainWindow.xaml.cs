@@ -404,11 +404,6 @@ namespace Updater
                     {
                         updated_gauges[gui.ObjectName] = true;
 
-                        if (File.Exists(gui.Path))
-                        {
-                            File.Delete(gui.Path);
-                        }
-
                         current_file_name = Path.GetTempFileName();
                         final_file_name = gui.Path;
 
@@ -443,10 +438,6 @@ namespace Updater
                         if (!Directory.Exists("Modules"))
                         {
                             Directory.CreateDirectory("Modules");
-                        }
-                        else if (File.Exists("Modules\\" + modname + ".dll"))
-                        {
-                            File.Delete("Modules\\" + modname + ".dll");
                         }
 
 
@@ -496,9 +487,18 @@ namespace Updater
             settings.IgnoreWhitespace = true;
 
             XDocument xdoc;
-            using (XmlReader reader = XmlReader.Create("mvams.xml", settings))
+            try
             {
-                xdoc = XDocument.Load(reader);
+                using (XmlReader reader = XmlReader.Create("mvams.xml", settings))
+                {
+                    xdoc = XDocument.Load(reader);
+                }
+            }
+            catch (XmlException ex)
+            {
+                MessageBox.Show("An error occured while attempting to read update information." + "\r\n\r\nException text: " + ex.ToString(), "Update Information Error", MessageBoxButton.OK, MessageBoxImage.Stop);
+                Close();
+                return;
             }
 
             IEnumerable<XElement> core_node = xdoc.Descendants("Core");
@@ -530,7 +530,7 @@ namespace Updater
 
                     string addon_name = name.Value;
 
-                    foreach (XElement subelement in element.DescendantNodes())
+                    foreach (XElement subelement in element.Descendants())
                     {
                         if (subelement.Name != null)
                         {
@@ -552,7 +552,7 @@ namespace Updater
                         }
                     }
 
-                    if (ad.GaugeURL != null && ad.ModuleURL != "")
+                    if (ad.GaugeURL != null || ad.ModuleURL != null)
                     {
                         addon_data[addon_name] = ad;
                     }
